@@ -23,7 +23,10 @@ namespace FatcaNilReporter.Dialogs
         /// </summary>
         private readonly bool _isCorrection;
 
-        private readonly TextBox _xmlBox = new TextBox
+        private readonly TextBox _xmlBox = XmlViewer();
+
+        /// <summary>Read-only monospace box filling its parent, for XML; the reply dialog uses it too.</summary>
+        internal static TextBox XmlViewer() => new TextBox
         {
             Multiline = true,
             ReadOnly = true,

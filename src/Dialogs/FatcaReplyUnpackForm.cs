@@ -23,15 +23,7 @@ namespace FatcaNilReporter.Dialogs
         private readonly CheckBox _skipSignature = new CheckBox { Text = "Skip signature verification", AutoSize = true };
         private readonly TextBox _log = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Top, Height = 200 };
         private readonly TextBox _xmlPath = new TextBox { ReadOnly = true, Dock = DockStyle.Top };
-        private readonly TextBox _xml = new TextBox
-        {
-            Multiline = true,
-            ReadOnly = true,
-            ScrollBars = ScrollBars.Both,
-            WordWrap = false,
-            Dock = DockStyle.Fill,
-            Font = new Font(FontFamily.GenericMonospace, 9f)
-        };
+        private readonly TextBox _xml = FatcaGeneratePayloadForm.XmlViewer();
 
         public FatcaReplyUnpackForm(string replyZipPath, FatcaReportingTable table, FatcaReportingRow? currentRow)
         {
