@@ -1,10 +1,10 @@
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
 using System.Security;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using FatcaNilReporter.Crypto;
 using FatcaNilReporter.Ides;
+using FatcaNilReporter.Packaging;
 using FatcaNilReporter.Unpkg;
 using Xunit;
 
@@ -34,20 +34,16 @@ namespace FatcaNilReporter.Tests
             var pkg = Sample.NewMessagePackage(Sample.Pem, Sample.NewFolder(), out _);
             using var key = FfiSigningCredentials.LoadRsaForReplyUnpack(Sample.Pem);
 
-            // Unpack once, alter the signed XML, and pack it again the way the builder does.
+            // Unpack once, alter the signed XML, and pack it again with the builder's own zip and encryption.
             var first = FatcaIdesReplyUnpacker.Unpack(pkg, Path.Combine(dir, "w1"), Path.Combine(dir, "o1"), key, false, null);
             File.WriteAllText(first.PayloadXmlPath, first.PayloadXmlUtf8.Replace(">MSG-1<", ">MSG-2<"));
-            var altered = Path.Combine(dir, "altered.zip");
-            var keyFile = Path.Combine(dir, "w1", "000000.00000.TA.840_Key");
-            var payloadFile = Path.Combine(dir, "w1", Sample.Pem.Giin + "_Payload");
             var inner = Path.Combine(dir, "inner.zip");
+            var payloadFile = Path.Combine(dir, Sample.Pem.Giin + "_Payload");
+            var keyFile = Path.Combine(dir, "000000.00000.TA.840_Key");
+            var altered = Path.Combine(dir, "altered.zip");
             ZipManager.CreateArchive(first.PayloadXmlPath, inner);
-            ReEncrypt(inner, payloadFile, key.Decrypt(File.ReadAllBytes(keyFile), RSAEncryptionPadding.Pkcs1));
-            using (var zip = ZipFile.Open(altered, ZipArchiveMode.Create))
-            {
-                zip.CreateEntryFromFile(keyFile, Path.GetFileName(keyFile));
-                zip.CreateEntryFromFile(payloadFile, Path.GetFileName(payloadFile));
-            }
+            FatcaIdesEncryptor.EncryptZipWithRandomAesAndRsaKeyFile(inner, payloadFile, keyFile, new X509Certificate2(Sample.Pem.IrsCertificatePath));
+            FatcaZipIo.CreateZipFromFiles(new[] { keyFile, payloadFile }, altered);
 
             Assert.Throws<SecurityException>(() => FatcaIdesReplyUnpacker.Unpack(altered, Path.Combine(dir, "w2"), Path.Combine(dir, "o2"), key, false, null));
             var skipped = FatcaIdesReplyUnpacker.Unpack(altered, Path.Combine(dir, "w3"), Path.Combine(dir, "o3"), key, true, null);
@@ -55,17 +51,6 @@ namespace FatcaNilReporter.Tests
 
             using var otherKey = FfiSigningCredentials.LoadRsaForReplyUnpack(Sample.Pfx);
             Assert.ThrowsAny<CryptographicException>(() => FatcaIdesReplyUnpacker.Unpack(pkg, Path.Combine(dir, "w4"), Path.Combine(dir, "o4"), otherKey, false, null));
-        }
-
-        /// <summary>AES-256-CBC with the key and IV that the reply's _Key holds, as the package builder encrypts.</summary>
-        private static void ReEncrypt(string plainFile, string cipherFile, byte[] keyAndIv)
-        {
-            using var aes = Aes.Create();
-            aes.Key = keyAndIv.Take(32).ToArray();
-            aes.IV = keyAndIv.Skip(32).ToArray();
-            using var enc = aes.CreateEncryptor();
-            var plain = File.ReadAllBytes(plainFile);
-            File.WriteAllBytes(cipherFile, enc.TransformFinalBlock(plain, 0, plain.Length));
         }
     }
 }
