@@ -94,8 +94,8 @@ namespace FatcaNilReporter.Packaging
             catch
             {
                 // If the failure happens before the delete, the original zip is untouched and only
-                // the temp file is removed.
-                if (File.Exists(tempPath))
+                // the temp file is removed. After the delete, the temp file is the only copy and stays.
+                if (File.Exists(tempPath) && File.Exists(zipFilePath))
                 {
                     try { File.Delete(tempPath); } catch { /* cleanup */ }
                 }
