@@ -98,7 +98,6 @@ namespace FatcaNilReporter.Dialogs
             try
             {
                 var giin = _row.Giin.Trim();
-                AppPaths.EnsureDataDirectory();
                 var jobFolder = Path.Combine(AppPaths.PackageOutputBaseDirectory, giin,
                     DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmssfff'Z'", CultureInfo.InvariantCulture));
                 Directory.CreateDirectory(jobFolder);
