@@ -76,9 +76,8 @@ namespace FatcaNilReporter.Packaging
             // and Password are used only inside it.
             using (FfiSigningCredentials.PfxLease signerCredentials = FfiSigningCredentials.CreatePfxLeaseForSigning(row))
             {
-                // Despite the local name, this holds the receiver id. It fills
-                // FATCAEntityReceiverId and names the _Key file and entry.
-                string senderGiinTrim = row.FatcaEntityReceiverId.Trim();
+                // The receiver id fills FATCAEntityReceiverId and names the _Key file and entry.
+                string receiverGiin = row.FatcaEntityReceiverId.Trim();
 
                 // ----- Sign (signatureType="Enveloping") and zip the Payload inside the package -----
                 byte[] payloadBytes = File.ReadAllBytes(unsignedXmlPayloadPath);
@@ -136,7 +135,7 @@ namespace FatcaNilReporter.Packaging
                 FatcaMetadataWriter.WriteSenderFileMetadata(
                     metaPath,
                     senderGiin,
-                    senderGiinTrim,
+                    receiverGiin,
                     string.IsNullOrWhiteSpace(row.FatcaEntCommunicationTypeCd) ? "RPT" : row.FatcaEntCommunicationTypeCd.Trim(),
                     senderFileId,
                     FileFormatXml,
@@ -154,7 +153,7 @@ namespace FatcaNilReporter.Packaging
                 X509Certificate2 receiverCert = new X509Certificate2(certPath);
 
                 string resFile = Path.Combine(workDirN, senderGiin + "_Payload");
-                string resKey = Path.Combine(workDirN, senderGiinTrim + "_Key");
+                string resKey = Path.Combine(workDirN, receiverGiin + "_Key");
 
                 // This writes the encrypted inner zip to resFile and the wrapped AES key to
                 // resKey. Both must exist before the outer zip is built.
@@ -172,7 +171,7 @@ namespace FatcaNilReporter.Packaging
                 // Matching ignores case, so the outer entries end up with exactly these names and
                 // casings.
                 FatcaZipIo.RenameZipEntries(pkgFile, new[] { keyEntry, payloadEntry, metaEntry },
-                                            new[] { senderGiinTrim + "_Key", senderGiin + "_Payload", senderGiin + "_Metadata.xml" });
+                                            new[] { receiverGiin + "_Key", senderGiin + "_Payload", senderGiin + "_Metadata.xml" });
 
                 // The _Key, _Payload and _Metadata.xml files are not deleted here and stay in the
                 // work folder next to the package.
