@@ -140,7 +140,7 @@ namespace FatcaNilReporter
 
             // Clearing before any selection leaves _currentRow null, so the report buttons refuse
             // to run until a GIIN is picked.
-            ClearDbBackedFields();
+            ClearExcelBackedFields();
 
             var scroll = new Panel { AutoScroll = true, Dock = DockStyle.Fill, Padding = new Padding(8) };
 
@@ -321,7 +321,7 @@ namespace FatcaNilReporter
         }
 
         /// <summary>Clear Excel-backed fields when no row is loaded.</summary>
-        private void ClearDbBackedFields()
+        private void ClearExcelBackedFields()
         {
             _currentRow = null;
             _fiName.Clear();
@@ -360,7 +360,7 @@ namespace FatcaNilReporter
             var giin = GetGiin().Trim();
             if (string.IsNullOrEmpty(giin))
             {
-                ClearDbBackedFields();
+                ClearExcelBackedFields();
                 return;
             }
 
@@ -370,7 +370,7 @@ namespace FatcaNilReporter
                 return;
             }
 
-            ClearDbBackedFields();
+            ClearExcelBackedFields();
         }
 
         /// <summary>
