@@ -266,7 +266,7 @@ namespace FatcaNilReporter.Unpkg
                 return dec;
             // Example: a last byte of 0x04 with the three bytes before it also 0x04 removes 4
             // bytes.
-            int pad = dec[dec.Length - 1] & 0xFF;
+            int pad = dec[dec.Length - 1];
             if (pad >= 1 && pad <= 16)
             {
                 bool ok = true;
@@ -360,7 +360,7 @@ namespace FatcaNilReporter.Unpkg
             var preferred = Path.Combine(xmlDir, PreferredPayloadXmlName);
             if (File.Exists(preferred))
             {
-                log?.Invoke("Selected notification XML: 000000.00000.TA.840_Payload.xml");
+                log?.Invoke("Selected notification XML: " + PreferredPayloadXmlName);
                 return preferred;
             }
 
