@@ -13,8 +13,6 @@ namespace FatcaNilReporter.Ides
     /// </summary>
     public static class XmlManager
     {
-        private const string RsaSha256 = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
-        private const string Sha256 = "http://www.w3.org/2001/04/xmlenc#sha256";
         private const string ObjectId = "FATCA";
 
         /// <summary>
@@ -45,10 +43,10 @@ namespace FatcaNilReporter.Ides
 
             var signed = new SignedXml { SigningKey = key };
             signed.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
-            signed.SignedInfo.SignatureMethod = RsaSha256;
+            signed.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA256Url;
             signed.AddObject(new DataObject { Id = ObjectId, Data = doc.SelectNodes("/*") });
 
-            var reference = new Reference("#" + ObjectId) { DigestMethod = Sha256 };
+            var reference = new Reference("#" + ObjectId) { DigestMethod = SignedXml.XmlDsigSHA256Url };
             reference.AddTransform(new XmlDsigExcC14NTransform());
             signed.AddReference(reference);
 
