@@ -18,7 +18,7 @@ namespace FatcaNilReporter.Tests
         public void PackageHoldsKeyPayloadAndMetadataNamingItself(int entity)
         {
             var row = Sample.Table.RowsInOrder[entity];
-            var pkg = Sample.NewMessagePackage(row, Sample.NewFolder(), out _);
+            var pkg = Sample.NewMessagePackage(row, Sample.NewFolder());
 
             using (var zip = ZipFile.OpenRead(pkg))
             {

@@ -48,7 +48,7 @@ namespace FatcaNilReporter.Tests
         {
             var row = Sample.Pem;
             var job = Sample.NewFolder();
-            Sample.NewMessagePackage(row, job, out _);
+            Sample.NewMessagePackage(row, job);
 
             var previous = FatcaUnsignedPayloadFields.ExtractFromXml(File.ReadAllText(FatcaUnsignedPayloadLocator.FindUnsignedPayloadXml(job)));
             var expected = FatcaUnsignedPayloadFields.BuildExpectedMap(row, "MSG-2", "FI-2", "NIL-2", At, "FATCA4",

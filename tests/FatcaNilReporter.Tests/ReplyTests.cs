@@ -17,7 +17,7 @@ namespace FatcaNilReporter.Tests
         {
             var row = Sample.Pem;
             var dir = Sample.NewFolder();
-            var pkg = Sample.NewMessagePackage(row, Sample.NewFolder(), out _);
+            var pkg = Sample.NewMessagePackage(row, Sample.NewFolder());
 
             using var key = FfiSigningCredentials.LoadRsaForReplyUnpack(row);
             var result = FatcaIdesReplyUnpacker.Unpack(pkg, Path.Combine(dir, "work"), Path.Combine(dir, "out"), key, false, null);
@@ -31,7 +31,7 @@ namespace FatcaNilReporter.Tests
         public void AlteredReplyFailsVerificationUnlessSkippedAndAnotherEntitysKeyFails()
         {
             var dir = Sample.NewFolder();
-            var pkg = Sample.NewMessagePackage(Sample.Pem, Sample.NewFolder(), out _);
+            var pkg = Sample.NewMessagePackage(Sample.Pem, Sample.NewFolder());
             using var key = FfiSigningCredentials.LoadRsaForReplyUnpack(Sample.Pem);
 
             // Unpack once, alter the signed XML, and pack it again with the builder's own zip and encryption.

@@ -30,12 +30,12 @@ namespace FatcaNilReporter.Tests
         }
 
         /// <summary>What "Generate package" does for a new message: the unsigned payload in a job folder, then the package.</summary>
-        public static string NewMessagePackage(FatcaReportingRow row, string jobFolder, out string unsignedPath)
+        public static string NewMessagePackage(FatcaReportingRow row, string jobFolder)
         {
             var giin = row.Giin.Trim();
             var xml = FatcaNilPayloadBuilder.BuildPayloadXml(row, "MSG-1", giin + ".FI-1", giin + ".NIL-1",
                 DateTimeOffset.UtcNow, "FATCA1", null, null, null);
-            unsignedPath = Path.Combine(jobFolder, giin + "_Payload_unsigned.xml");
+            var unsignedPath = Path.Combine(jobFolder, giin + "_Payload_unsigned.xml");
             File.WriteAllText(unsignedPath, xml);
             return FatcaIdesPackageBuilder.BuildFromUnsignedXmlAndPack(unsignedPath, jobFolder, row, int.Parse(row.TaxYear), false, null);
         }
